@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using BepInEx.Configuration;
+using CargoZipline;
+using GameNetcodeStuff;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CargoZipline.Tests
+{
+    /// <summary>One hosted game for the whole run, booted by the host example; each test starts from a fresh round.</summary>
+    internal static class World
+    {
+        private static Game _game;
+        private static readonly StringWriter Out = new StringWriter();
+
+        internal static Game G => _game ?? Boot();
+
+        internal static PlayerControllerB Me => G.Me;
+
+        internal static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private static Game Boot()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "cargozipline-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Directory.SetCurrentDirectory(dir);
+            Console.SetOut(Out);
+            _game = new Game();
+            _game.Boot(true, "127.0.0.1", (ushort)FreePort());
+            return _game;
+        }
+
+        /// <summary>Runs the lines as typed, each until it is done, and gives what was printed meanwhile.</summary>
+        internal static string Run(params string[] lines)
+        {
+            Game g = G;
+            int from = Out.GetStringBuilder().Length;
+            foreach (string line in lines)
+            {
+                g.Do(line);
+                g.Frame(Game.Dt);
+                while (g.Busy) g.Frame(Game.Dt);
+            }
+            return Out.GetStringBuilder().ToString(from, Out.GetStringBuilder().Length - from);
+        }
+
+        /// <summary>No lines, stakes or rides; settings at their defaults; the player on the ship, unhurt, hands empty.</summary>
+        internal static void Fresh()
+        {
+            Game g = G;
+            Net.ClearWorld();
+            foreach (ConfigEntryBase e in new ConfigEntryBase[] { Plugin.Price, Plugin.MaxLength, Plugin.MinLength, Plugin.Sag, Plugin.AllowRiding,
+                         Plugin.AllowCargo, Plugin.TopSpeed, Plugin.CrankSpeed, Plugin.Gravity, Plugin.CargoSpeed, Plugin.GraceSeconds, Plugin.NoiseRange, Plugin.Volume })
+                e.BoxedValue = e.DefaultValue;
+            PlayerControllerB me = g.Me;
+            foreach (GrabbableObject held in me.ItemSlots.Where(i => i != null).ToList()) UnityEngine.Object.Destroy(held.gameObject);
+            me.ItemSlots = new GrabbableObject[4];
+            me.currentlyHeldObjectServer = null;
+            me.health = 100;
+            me.isPlayerDead = false;
+            me.transform.position = new Vector3(0f, 0.2f, -12f);
+            Run("wait 0.1");
+        }
+
+        /// <summary>A kit from the menu, in the hand.</summary>
+        internal static string HoldKit() => Run("menu Spawn zipline kit", "wait 0.5", "grab Zipline kit");
+    }
+}
