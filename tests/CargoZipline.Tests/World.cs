@@ -77,5 +77,32 @@ namespace CargoZipline.Tests
 
         /// <summary>A kit from the menu, in the hand.</summary>
         internal static string HoldKit() => Run("menu Spawn zipline kit", "wait 0.5", "grab Zipline kit");
+
+        internal static void Teleport(float x, float y, float z)
+        {
+            Me.transform.position = new Vector3(x, y, z);
+            Me.fallValue = Me.fallValueUncapped = 0f;
+        }
+
+        internal static string Look(float x, float y, float z) =>
+            FormattableString.Invariant($"look {x} {y} {z}");
+
+        /// <summary>Holding a kit, plants stake A standing at a, then stake B standing at b: the line is strung.</summary>
+        internal static LineView Line(Vector3 standA, Vector3 a, Vector3 standB, Vector3 b)
+        {
+            HoldKit();
+            Teleport(standA.x, standA.y, standA.z);
+            Run(Look(a.x, a.y, a.z), "click");
+            Teleport(standB.x, standB.y, standB.z);
+            Run(Look(b.x, b.y, b.z), "click", "wait 0.1");
+            return LineView.All.Values.Single();
+        }
+
+        /// <summary>From the platform's top (20, 8, 0) down to the ground at (47, 0, 0).</summary>
+        internal static LineView PlatformLine() =>
+            Line(new Vector3(44f, 0f, 0f), new Vector3(47f, 0f, 0f), new Vector3(21f, 8f, 0f), new Vector3(20f, 8f, 0f));
+
+        internal static GrabbableObject Item(string name) =>
+            UnityEngine.Object.FindObjectsOfType<GrabbableObject>().First(g => g.itemProperties.itemName == name);
     }
 }
