@@ -49,6 +49,7 @@ namespace CargoZipline
             r.Trolley = Registry.MakeTrolley("ZiplineTrolley" + client);
             if (r.Trolley != null)
             {
+                r.Trolley.transform.position = line.Point(t);
                 r.Roll = Registry.Source(r.Trolley, true);
                 r.Roll.clip = Registry.RollClip;
                 r.Roll.volume = RollVolume * Plugin.Volume.Value;
