@@ -66,9 +66,12 @@ namespace CargoZipline.Tests
                          Plugin.AllowCargo, Plugin.TopSpeed, Plugin.CrankSpeed, Plugin.Gravity, Plugin.CargoSpeed, Plugin.GraceSeconds, Plugin.NoiseRange, Plugin.Volume })
                 e.BoxedValue = e.DefaultValue;
             PlayerControllerB me = g.Me;
-            foreach (GrabbableObject held in me.ItemSlots.Where(i => i != null).ToList()) UnityEngine.Object.Destroy(held.gameObject);
-            me.ItemSlots = new GrabbableObject[4];
-            me.currentlyHeldObjectServer = null;
+            for (me.currentItemSlot = 0; me.currentItemSlot < me.ItemSlots.Length; me.currentItemSlot++)
+            {
+                me.currentlyHeldObjectServer = me.ItemSlots[me.currentItemSlot];
+                me.DiscardHeldObject();
+            }
+            me.currentItemSlot = 0;
             me.health = 100;
             me.isPlayerDead = false;
             me.transform.position = new Vector3(0f, 0.2f, -12f);
