@@ -11,6 +11,8 @@ namespace CargoZipline.Tests
         public void LoadingWritesTheConfigAndBuildsTheKitIntoTheStore()
         {
             World.Fresh();
+            Assert.Contains("Zipline: assets loaded (kit True, post True, trolley True, cable True, icon True).", World.Log);
+            Assert.Contains("Zipline: item built from \"Pro-flashlight\"", World.Log);
             string cfg = File.ReadAllText(Path.Combine("BepInEx", "config", "zenlebex.lethalcompany.cargozipline.cfg"));
             Assert.Contains("[Line (host)]", cfg);
             Assert.Contains("Max length = 60", cfg);

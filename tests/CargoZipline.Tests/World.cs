@@ -23,6 +23,9 @@ namespace CargoZipline.Tests
 
         internal static PlayerControllerB Me => G.Me;
 
+        /// <summary>All that was printed since the boot.</summary>
+        internal static string Log => Out.ToString();
+
         internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
