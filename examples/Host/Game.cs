@@ -54,7 +54,7 @@ public class Game
         PlayerControllerB me = start.allPlayerScripts[0];
         me.isPlayerControlled = true;
         me.transform.position = new Vector3(0f, 0.2f, -12f);
-        GameNetworkManager.Instance.localPlayerController = start.localPlayerController = me;
+        if (host) GameNetworkManager.Instance.localPlayerController = start.localPlayerController = me;
         start.activeCamera = me.gameplayCamera;
         Level();
         var terminal = new GameObject("Terminal").AddComponent<Terminal>();
@@ -67,6 +67,7 @@ public class Game
             Scrap("Large axle", 4f, -5f);
         }
         EngineLoop.Frame(Dt);
+        while (Me == null) EngineLoop.Frame(Dt); // a client's own slot comes with the host's state (Sync)
     }
 
     private GameObject ItemPrefab(string name, bool twoHanded)

@@ -132,6 +132,7 @@ public class Terminal : NetworkBehaviour
     /// <summary>A typed word: an item's word buys it for its price, and it is delivered beside the terminal.</summary>
     public string Submit(string word)
     {
+        if (Sync.IsClient) return Sync.Buy(word);
         TerminalNode node = terminalNodes.allKeywords.FirstOrDefault(k => k != null && k.word == word.Trim().ToLowerInvariant())?.specialKeywordResult;
         if (node == null || node.buyItemIndex < 0 || node.buyItemIndex >= buyableItemsList.Length) return $"no item is sold as \"{word}\".";
         Item item = buyableItemsList[node.buyItemIndex];
@@ -140,6 +141,7 @@ public class Terminal : NetworkBehaviour
         GameObject g = Instantiate(item.spawnPrefab, transform.position + Vector3.right * 2f + Vector3.up, Quaternion.identity, null);
         g.SetActive(true);
         g.GetComponent<NetworkObject>().Spawn();
+        Sync.State();
         return $"bought {item.itemName} for {item.creditsWorth} credits ({groupCredits} left), delivered at {g.transform.position}.";
     }
 }

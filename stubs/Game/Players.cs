@@ -34,8 +34,12 @@ public class StartOfRound : NetworkBehaviour
     public Camera activeCamera;
     public int collidersAndRoomMaskAndDefault = (1 << 0) | (1 << 8) | (1 << 11);
     private void Awake() => Instance = this;
-    private void Start() { }
-    public void ShipLeave() => Debug.Log("[ship] the ship leaves.");
+    private void Start() => Sync.Start();
+    public void ShipLeave()
+    {
+        Debug.Log("[ship] the ship leaves.");
+        Sync.Leave();
+    }
     private void OnDestroy() { }
 }
 
@@ -43,7 +47,7 @@ namespace GameNetcodeStuff
 {
     public class PlayerControllerB : NetworkBehaviour
     {
-        private const float WalkSpeed = 4.5f, JumpSpeed = 5f, HurtSpeed = 12f, Reach = 3f, EyeHeight = 2f;
+        private const float WalkSpeed = 4.5f, JumpSpeed = 5f, HurtSpeed = 10f, Reach = 3f, EyeHeight = 2f;
 
         public ulong actualClientId;
         public string playerUsername = "Player";
@@ -90,6 +94,7 @@ namespace GameNetcodeStuff
         {
             if (!IsLocal || isPlayerDead) return;
             Move(Time.deltaTime);
+            Sync.Moved(this);
             Hover();
             if (Action("Interact").WasPressedThisFrame() && hoveringOverTrigger != null && hoveringOverTrigger.interactable)
                 hoveringOverTrigger.Interact(transform);
@@ -167,11 +172,13 @@ namespace GameNetcodeStuff
             item.playerHeldBy = this;
             item.hasHitGround = false;
             Debug.Log($"[player] {playerUsername} holds {item.itemProperties.itemName}.");
+            Sync.Item(this, 0, item);
         }
 
         public void PocketHeldItem()
         {
             if (currentlyHeldObjectServer == null) return;
+            Sync.Item(this, 1, currentlyHeldObjectServer);
             currentlyHeldObjectServer.isPocketed = true;
             currentlyHeldObjectServer = null;
         }
@@ -180,6 +187,7 @@ namespace GameNetcodeStuff
         {
             GrabbableObject item = currentlyHeldObjectServer;
             if (item == null) return;
+            Sync.Item(this, 2, item);
             ItemSlots[currentItemSlot] = currentlyHeldObjectServer = null;
             item.isHeld = item.isPocketed = false;
             item.playerHeldBy = null;

@@ -89,7 +89,7 @@ namespace Unity.Netcode
         {
             // A prefab that was given no hash gets one from its name, the same on every peer.
             if (GlobalObjectIdHash == 0)
-                foreach (char ch in gameObject.name) GlobalObjectIdHash = GlobalObjectIdHash * 31 + ch;
+                foreach (char ch in gameObject.name.Replace("(Clone)", "")) GlobalObjectIdHash = GlobalObjectIdHash * 31 + ch;
             return GlobalObjectIdHash;
         }
     }
