@@ -1,8 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.IO;
-using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace CargoZipline.Tests
@@ -10,36 +5,6 @@ namespace CargoZipline.Tests
     /// <summary>Two players: the host example run twice, a host and a client that joins it on this machine.</summary>
     public class JoinTests
     {
-        private sealed class Peer : IDisposable
-        {
-            private readonly Process _p;
-            private readonly StringBuilder _out = new StringBuilder();
-
-            public Peer(string args)
-            {
-                string dir = Path.Combine(Path.GetTempPath(), "cargozipline-join-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(dir);
-                var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" {args}")
-                    { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true };
-                _p = Process.Start(start);
-                _p.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-                _p.BeginOutputReadLine();
-            }
-
-            public string Out { get { lock (_out) return _out.ToString(); } }
-
-            /// <summary>Types the lines, then waits (10 s at most) until the output shows the text.</summary>
-            public string Until(string text, params string[] lines)
-            {
-                foreach (string line in lines) _p.StandardInput.WriteLine(line);
-                var clock = Stopwatch.StartNew();
-                while (!Out.Contains(text) && clock.Elapsed.TotalSeconds < 10) Thread.Sleep(50);
-                return Out;
-            }
-
-            public void Dispose() => _p.Kill(true);
-        }
-
         [Fact]
         public void AClientThatJoinsGetsTheHostsSettingsLineAndStake()
         {

@@ -21,6 +21,16 @@ namespace CargoZipline.Tests
         }
 
         [Fact]
+        public void APriceChangedInTheConfigShowsAtTheNextStart()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "cargozipline-price-" + System.Guid.NewGuid().ToString("N"));
+            using (var first = new Peer($"host {World.FreePort()}", dir))
+                Assert.Contains("[menu] Store price = 150", first.Until("[menu]", "set Store price 150"));
+            using var second = new Peer($"host {World.FreePort()}", dir);
+            Assert.Contains("[terminal] bought Zipline kit for 150 credits (850 left)", second.Until("[terminal]", "terminal zipline"));
+        }
+
+        [Fact]
         public void EveryLineAndStakeComesDownWhenTheShipLeavesAndWhenTheGameEnds()
         {
             World.Fresh();
