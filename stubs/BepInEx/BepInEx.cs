@@ -34,7 +34,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -81,7 +80,7 @@ namespace BepInEx.Bootstrap
                 var info = new PluginInfo { Metadata = t.GetCustomAttribute<BepInPlugin>() };
                 PluginInfos[guid] = info;
                 Log.LogInfo($"Loading [{info.Metadata.Name} {info.Metadata.Version}]");
-                info.Instance = (BaseUnityPlugin)manager.AddComponent(t);
+                manager.AddComponent(t);
             }
             foreach (string guid in meta.Keys) Load(guid);
         }
@@ -147,7 +146,6 @@ namespace BepInEx.Configuration
     {
         private T _value;
         internal ConfigFile File;
-        public event EventHandler SettingChanged;
 
         /// <summary>Clamped into the entry's range, then saved.</summary>
         public T Value
@@ -158,7 +156,6 @@ namespace BepInEx.Configuration
                 object v = Description?.AcceptableValues?.Clamp(value) ?? value;
                 _value = (T)v;
                 File?.Save();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 

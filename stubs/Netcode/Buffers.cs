@@ -43,7 +43,6 @@ namespace Unity.Netcode
             _max = Math.Max(size, maxSize);
         }
 
-        public int Length => (int)_ms.Length;
         public byte[] ToArray() => _ms.ToArray();
         public void Dispose() { }
 
@@ -88,8 +87,6 @@ namespace Unity.Netcode
             _data = data;
             _at = new Cursor();
         }
-
-        public int Length => _data.Length;
 
         private ReadOnlySpan<byte> Take(int n)
         {

@@ -74,14 +74,12 @@ namespace Unity.Netcode
     {
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-        public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
     }
 
     public class NetworkObject : MonoBehaviour
     {
         internal uint GlobalObjectIdHash;
         public ulong NetworkObjectId { get; internal set; }
-        public bool IsSpawned { get; internal set; }
 
         public void Spawn(bool destroyWithScene = false) => NetworkManager.Singleton.SpawnOnServer(this);
 
@@ -104,7 +102,6 @@ namespace Unity.Netcode
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public NetworkSpawnManager SpawnManager { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => IsServer ? _clients : new List<ulong> { LocalClientId };
@@ -148,7 +145,7 @@ namespace Unity.Netcode
             LocalClientId = id;
             CustomMessagingManager = new CustomMessagingManager(this);
             SpawnManager = new NetworkSpawnManager();
-            IsClient = IsListening = true;
+            IsListening = true;
             EngineLoop.BeforeUpdate += Pump;
             Pump();
             return true;
@@ -160,7 +157,7 @@ namespace Unity.Netcode
             _listener?.Stop();
             foreach (Stream s in _peers.Values) s.Dispose();
             _peers.Clear();
-            IsListening = IsServer = IsClient = false;
+            IsListening = IsServer = false;
         }
 
         private void AcceptLoop()
@@ -233,7 +230,6 @@ namespace Unity.Netcode
         internal void SpawnOnServer(NetworkObject o)
         {
             o.NetworkObjectId = _nextObject++;
-            o.IsSpawned = true;
             SpawnManager.SpawnedObjects[o.NetworkObjectId] = o;
             foreach (ulong id in ConnectedClientsIds.Where(c => c != ServerClientId)) SendSpawn(id, o);
         }
@@ -263,7 +259,6 @@ namespace Unity.Netcode
             g.SetActive(true);
             var o = g.GetComponent<NetworkObject>();
             o.NetworkObjectId = id;
-            o.IsSpawned = true;
             SpawnManager.SpawnedObjects[id] = o;
         }
     }
