@@ -41,6 +41,8 @@ namespace CargoZipline.Tests
             World.Run("look 3 1.5 17", "click", "wait 0.2");
             Assert.Empty(PendingStakes.All);
             Assert.Equal(2, Kit.StakesLeft);
+            World.Run("look 3 0 17", "click", "look 6 0 22", "click", "wait 0.2");
+            Assert.Single(LineView.All);
         }
 
         [Fact]
