@@ -48,7 +48,10 @@ public class GrabbableObject : NetworkBehaviour
 
     private Vector3 Local(Vector3 world) => transform.parent != null ? transform.parent.InverseTransformPoint(world) : world;
 
-    public virtual void Start()
+    public virtual void Start() => FallFromHere();
+
+    /// <summary>Sets the fall from where the item is down to the floor below it.</summary>
+    internal void FallFromHere()
     {
         startFallingPosition = Local(transform.position);
         targetFloorPosition = Local(GetItemFloorPosition(transform.position));

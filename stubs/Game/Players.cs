@@ -192,9 +192,7 @@ namespace GameNetcodeStuff
             item.isHeld = item.isPocketed = false;
             item.playerHeldBy = null;
             item.fallTime = 0f;
-            item.startFallingPosition = item.transform.parent != null ? item.transform.parent.InverseTransformPoint(item.transform.position) : item.transform.position;
-            Vector3 floor = item.GetItemFloorPosition(item.transform.position);
-            item.targetFloorPosition = item.transform.parent != null ? item.transform.parent.InverseTransformPoint(floor) : floor;
+            item.FallFromHere();
         }
     }
 }
