@@ -120,8 +120,17 @@ public class Game
     private static void Press(string action) =>
         IngamePlayerSettings.Instance.playerInput.actions.FindAction(action).Press();
 
-    /// <summary>One typed line.</summary>
+    /// <summary>One typed line; one that can't be read is said so, and the game goes on.</summary>
     public void Do(string line)
+    {
+        try { Command(line); }
+        catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is OverflowException || e is InvalidCastException)
+        {
+            Console.WriteLine($"[host] can't read \"{line.Trim()}\": {e.Message}");
+        }
+    }
+
+    private void Command(string line)
     {
         string[] w = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (w.Length == 0) return;

@@ -1,6 +1,7 @@
 // Stand-in for Netcode for GameObjects (not its code): a host or client over a TCP connection on this
 // machine, named messages delivered on the main thread at the start of a frame with the sender's id,
-// and network objects spawned from the same prefab, with the same id, on every peer.
+// and network objects spawned from the same prefab, with the same id, on every peer. A closed connection
+// drops that client on the host, and shuts a client down.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -181,7 +182,7 @@ namespace Unity.Netcode
         {
             var r = new BinaryReader(s);
             try { while (true) _inbox.Enqueue((from, r.ReadBytes(r.ReadInt32()))); }
-            catch (Exception) { }
+            catch (Exception) { _inbox.Enqueue((from, Array.Empty<byte>())); }
         }
 
         internal void Send(ulong to, byte kind, Action<BinaryWriter> body)
@@ -196,8 +197,13 @@ namespace Unity.Netcode
             byte[] frame = ms.ToArray();
             lock (s)
             {
-                s.Write(BitConverter.GetBytes(frame.Length));
-                s.Write(frame);
+                // A connection that has just closed takes nothing; its end comes through the read loop.
+                try
+                {
+                    s.Write(BitConverter.GetBytes(frame.Length));
+                    s.Write(frame);
+                }
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException) { }
             }
         }
 
@@ -209,6 +215,12 @@ namespace Unity.Netcode
                 if (m.frame == null)
                 {
                     Joined(m.from);
+                    continue;
+                }
+                if (m.frame.Length == 0)
+                {
+                    Left(m.from);
+                    if (!IsListening) return;
                     continue;
                 }
                 var r = new BinaryReader(new MemoryStream(m.frame));
@@ -225,6 +237,23 @@ namespace Unity.Netcode
             Send(id, Welcome, w => w.Write(id));
             foreach (NetworkObject o in SpawnManager.SpawnedObjects.Values.Where(o => o != null)) SendSpawn(id, o);
             OnClientConnectedCallback?.Invoke(id);
+        }
+
+        private void Left(ulong id)
+        {
+            if (!IsServer)
+            {
+                Debug.Log("[net] the host left.");
+                Shutdown();
+                return;
+            }
+            lock (_peers)
+            {
+                if (!_peers.Remove(id, out Stream s)) return;
+                s.Dispose();
+            }
+            _clients.Remove(id);
+            Debug.Log($"[net] client {id} left.");
         }
 
         internal void SpawnOnServer(NetworkObject o)

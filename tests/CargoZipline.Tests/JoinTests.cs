@@ -19,6 +19,19 @@ namespace CargoZipline.Tests
         }
 
         [Fact]
+        public void AfterAClientLeavesTheHostsStakeStillGoesIn()
+        {
+            int port = World.FreePort();
+            using var host = new Peer($"host {port}");
+            using var client = new Peer($"join 127.0.0.1 {port}");
+            client.Until("host settings", "quit");
+            Assert.Contains("[net] client 1 left.", host.Until("left."));
+            string said = host.Until("[status]", "menu Spawn zipline kit", "grab Zipline kit", "look 0 0 -7", "click", "status");
+            Assert.Contains("stakes 1", said);
+            Assert.DoesNotContain("Exception", said);
+        }
+
+        [Fact]
         public void AClientsStakeTooFarAwayIsRefusedWithATipOnTheClient()
         {
             int port = World.FreePort();
