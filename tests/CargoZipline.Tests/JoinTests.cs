@@ -23,6 +23,7 @@ namespace CargoZipline.Tests
         {
             int port = World.FreePort();
             using var host = new Peer($"host {port}");
+            host.Until("[status]", "status");
             using var client = new Peer($"join 127.0.0.1 {port}");
             client.Until("host settings", "quit");
             Assert.Contains("[net] client 1 left.", host.Until("left."));
