@@ -27,7 +27,7 @@ namespace CargoZipline.Tests
             using var client = new Peer($"join 127.0.0.1 {port}");
             client.Until("host settings", "quit");
             Assert.Contains("[net] client 1 left.", host.Until("left."));
-            string said = host.Until("[status]", "menu Spawn zipline kit", "grab Zipline kit", "look 0 0 -7", "click", "status");
+            string said = host.Until("stakes 1", "menu Spawn zipline kit", "grab Zipline kit", "look 0 0 -7", "click", "status");
             Assert.Contains("stakes 1", said);
             Assert.DoesNotContain("Exception", said);
         }
