@@ -19,9 +19,9 @@ namespace CargoZipline
         private static readonly List<Load> Loads = new List<Load>();
 
         /// <summary>
-        /// HookDrop is the roll volume factor; GrabGrace is in seconds.
+        /// RollVolume is the roll sound's volume factor; GrabGrace is in seconds.
         /// </summary>
-        private const float HookDrop = 0.6f, ItemDrop = 0.45f, GrabGrace = 0.8f;
+        private const float RollVolume = 0.6f, ItemDrop = 0.45f, GrabGrace = 0.8f;
 
         internal static bool Clippable(GrabbableObject g)
         {
@@ -72,7 +72,7 @@ namespace CargoZipline
             {
                 l.Roll = Registry.Source(l.Trolley, true);
                 l.Roll.clip = Registry.RollClip;
-                l.Roll.volume = HookDrop * Plugin.Volume.Value;
+                l.Roll.volume = RollVolume * Plugin.Volume.Value;
                 // Pitch is 0.85 at a standstill and 1.25 at 15 or more; a speed of 7.5 gives 1.05.
                 l.Roll.pitch = Mathf.Lerp(0.85f, 1.25f, Mathf.Clamp01(speed / 15f));
                 if (l.Roll.clip != null) l.Roll.Play();

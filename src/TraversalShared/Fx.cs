@@ -7,7 +7,7 @@ namespace TraversalShared
     // Pooled camera-facing quads for dust puffs and sparks.
     internal class Fx : MonoBehaviour
     {
-        private class P
+        private class Particle
         {
             public Transform T;
             public MeshRenderer R;
@@ -22,8 +22,8 @@ namespace TraversalShared
         private static Material _puff, _spark;
         private static Mesh _quad;
         private static MaterialPropertyBlock _mpb;
-        private static readonly List<P> Live = new List<P>();
-        private static readonly Stack<P> Pool = new Stack<P>();
+        private static readonly List<Particle> Live = new List<Particle>();
+        private static readonly Stack<Particle> Pool = new Stack<Particle>();
         private static readonly int UnlitColor = Shader.PropertyToID("_UnlitColor");
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace TraversalShared
             dir = dir.sqrMagnitude > 1e-6f ? dir.normalized : Vector3.up;
             for (int i = 0; i < count; i++)
             {
-                P p = Take(false);
+                Particle p = Take(false);
                 if (p == null) return;
                 // f runs from 0 to 1 across the burst; Max keeps a single-particle burst from
                 // dividing by zero. With 7 particles, i = 3 gives 0.5 and an offset of 0.05 *
@@ -77,7 +77,7 @@ namespace TraversalShared
             normal = normal.sqrMagnitude > 1e-6f ? normal.normalized : Vector3.up;
             for (int i = 0; i < count; i++)
             {
-                P p = Take(true);
+                Particle p = Take(true);
                 if (p == null) return;
                 p.Pos = pos + normal * 0.02f;
                 Vector3 v = (normal + Random.insideUnitSphere * 0.9f).normalized;
@@ -91,10 +91,10 @@ namespace TraversalShared
             }
         }
 
-        private static P Take(bool spark)
+        private static Particle Take(bool spark)
         {
             if (_inst == null || Live.Count >= MaxLive) return null;
-            P p = Pool.Count > 0 ? Pool.Pop() : null;
+            Particle p = Pool.Count > 0 ? Pool.Pop() : null;
             // A pooled entry whose GameObject has been destroyed is dropped and rebuilt.
             if (p == null || p.T == null)
             {
@@ -104,7 +104,7 @@ namespace TraversalShared
                 MeshRenderer r = o.AddComponent<MeshRenderer>();
                 r.shadowCastingMode = ShadowCastingMode.Off;
                 r.receiveShadows = false;
-                p = new P { T = o.transform, R = r };
+                p = new Particle { T = o.transform, R = r };
             }
 
             p.R.sharedMaterial = spark ? _spark : _puff;
@@ -123,7 +123,7 @@ namespace TraversalShared
             // Walks backward so that RemoveAt does not skip the next entry.
             for (int i = Live.Count - 1; i >= 0; i--)
             {
-                P p = Live[i];
+                Particle p = Live[i];
                 p.Age += dt;
                 // With no camera, every live particle is retired in the same frame.
                 if (p.T == null || p.Age >= p.Life || cam == null)
