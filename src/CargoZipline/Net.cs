@@ -11,19 +11,19 @@ namespace CargoZipline;
 /// The host runs every rule; clients only ask, and apply what the host broadcasts.
 internal static class Net
 {
-    private const string P = "SelriTix.Zipline.";
-    private const string MsgPlantRequest = P + "PlantRequest";
-    private const string MsgTakeDownRequest = P + "TakeDownRequest";
-    private const string MsgStake = P + "Stake";
-    private const string MsgLine = P + "Line";
-    private const string MsgLineGone = P + "LineGone";
-    private const string MsgRideRequest = P + "RideRequest";
-    private const string MsgRideEndRequest = P + "RideEndRequest";
-    private const string MsgRide = P + "Ride";
-    private const string MsgCargoRequest = P + "CargoRequest";
-    private const string MsgCargo = P + "Cargo";
-    private const string MsgConfigRequest = P + "ConfigRequest";
-    private const string MsgConfig = P + "Config";
+    private const string Prefix = "SelriTix.Zipline.";
+    private const string MsgPlantRequest = Prefix + "PlantRequest";
+    private const string MsgTakeDownRequest = Prefix + "TakeDownRequest";
+    private const string MsgStake = Prefix + "Stake";
+    private const string MsgLine = Prefix + "Line";
+    private const string MsgLineGone = Prefix + "LineGone";
+    private const string MsgRideRequest = Prefix + "RideRequest";
+    private const string MsgRideEndRequest = Prefix + "RideEndRequest";
+    private const string MsgRide = Prefix + "Ride";
+    private const string MsgCargoRequest = Prefix + "CargoRequest";
+    private const string MsgCargo = Prefix + "Cargo";
+    private const string MsgConfigRequest = Prefix + "ConfigRequest";
+    private const string MsgConfig = Prefix + "Config";
 
     /// <summary>
     /// Unregister goes through this list. The refusal message name is handled separately by
@@ -119,7 +119,7 @@ internal static class Net
 
     public static void RequestPlant(ulong kitId, Vector3 point, Vector3 facing)
     {
-        if (IsHost) HostPlant(kitId, point, facing, 0);
+        if (IsHost) HostPlant(kitId, point, facing, NetworkManager.ServerClientId);
         else Send(MsgPlantRequest, w =>
         {
             w.WriteValueSafe(ref kitId);
@@ -140,8 +140,8 @@ internal static class Net
     {
         var kit = FindGrabbable(kitId) as ZiplineKit;
         PlayerControllerB who = kit != null ? kit.playerHeldBy : null;
-        // The host passes 0 as the sender for its own requests, which matches its own player's
-        // actualClientId. Only the living player holding this kit may plant with it.
+        // The host passes ServerClientId (0) as the sender for its own requests, which matches its
+        // own player's actualClientId. Only the living player holding this kit may plant with it.
         if (who == null || who.actualClientId != sender || who.isPlayerDead)
         {
             Refuse(sender, "Hold the kit to plant a stake.");
@@ -178,7 +178,7 @@ internal static class Net
         if (!PendingStakes.TryGet(kitId, out PendingStakes.Stake pending))
         {
             // The post needs 3.25 m of open space, measured from 0.1 m above the ground.
-            if (Physics.Raycast(foot + Vector3.up * 0.1f, Vector3.up, 3.25f, mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(foot + Vector3.up * 0.1f, Vector3.up, LineView.EyeHeight, mask, QueryTriggerInteraction.Ignore))
             {
                 Refuse(sender, "No room for the post to stand here.");
                 return;
@@ -210,7 +210,7 @@ internal static class Net
             Refuse(sender, $"Too close to stake A. Walk at least {minL:F0} m away.");
             return;
         }
-        if (Physics.Raycast(foot + Vector3.up * 0.1f, Vector3.up, 3.25f, mask, QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(foot + Vector3.up * 0.1f, Vector3.up, LineView.EyeHeight, mask, QueryTriggerInteraction.Ignore))
         {
             Refuse(sender, "No room for the post to stand here.");
             return;
@@ -261,7 +261,7 @@ internal static class Net
 
     public static void RequestTakeDown(ulong kitId)
     {
-        if (IsHost) HostTakeDown(kitId, 0);
+        if (IsHost) HostTakeDown(kitId, NetworkManager.ServerClientId);
         else Send(MsgTakeDownRequest, w => w.WriteValueSafe(ref kitId));
     }
 
@@ -379,7 +379,7 @@ internal static class Net
 
     public static void RequestRide(int lineId, float t, int dir)
     {
-        if (IsHost) HostRide(lineId, t, dir, 0);
+        if (IsHost) HostRide(lineId, t, dir, NetworkManager.ServerClientId);
         else Send(MsgRideRequest, w =>
         {
             w.WriteValueSafe(ref lineId);
@@ -404,7 +404,7 @@ internal static class Net
         // t is clamped into the line's range before use. The reach test then checks whether a
         // point 2.45 m above the player's feet is within 4.5 m of the cable at t.
         t = Mathf.Clamp(t, line.TMin, line.TMax);
-        if (Vector3.Distance(player.transform.position + Vector3.up * 2.45f, line.Point(t)) > 4.5f)
+        if (Vector3.Distance(player.transform.position + Vector3.up * LineView.Hang, line.Point(t)) > 4.5f)
         {
             Plugin.Log.LogInfo("Zipline: ride refused (too far from the cable).");
             return;
@@ -428,7 +428,7 @@ internal static class Net
         // Once the session has stopped listening there is no one to tell, so the call does
         // nothing.
         if (!(NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening)) return;
-        if (IsHost) HostRideEnd(0);
+        if (IsHost) HostRideEnd(NetworkManager.ServerClientId);
         else Send(MsgRideEndRequest);
     }
 
@@ -477,7 +477,7 @@ internal static class Net
     {
         if (item == null || item.NetworkObject == null) return;
         ulong id = item.NetworkObjectId;
-        if (IsHost) HostCargo(lineId, id, t, dir, 0);
+        if (IsHost) HostCargo(lineId, id, t, dir, NetworkManager.ServerClientId);
         else Send(MsgCargoRequest, w =>
         {
             w.WriteValueSafe(ref lineId);
@@ -623,8 +623,8 @@ internal static class Net
     private static void Refuse(ulong client, string why)
     {
         Plugin.Log.LogInfo($"Zipline: refused: {why}");
-        // Client 0 is the host itself, which gets the tip directly instead of a message.
-        if (client == 0) Tip(why);
+        // ServerClientId (0) is the host itself, which gets the tip directly instead of a message.
+        if (client == NetworkManager.ServerClientId) Tip(why);
         else Send("SelriTix.Zipline.Stake.Refused", w =>
         {
             // FixedString128Bytes holds at most 125 bytes of UTF-8.
